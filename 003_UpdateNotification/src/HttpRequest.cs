@@ -3,7 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-namespace UpdateNotification
+namespace Fenvolio.RacingAnalyzer.Base.Component.HttpRequest
 {
     class HttpRequest
     {
