@@ -433,7 +433,7 @@ namespace UpdateNotification
                     {
                         foreach (string directory in Directory.GetFiles(assemblyDirectoryPath, "*.*", SearchOption.AllDirectories))
                         {
-                            if (directory.Contains(backupDirectoryRootPath))
+                            if (directory.StartsWith(backupDirectoryRootPath + @"\", StringComparison.Ordinal))
                             {
                                 continue;
                             }
@@ -646,7 +646,7 @@ namespace UpdateNotification
                         continue;
                     }
 
-                    if (!Path.GetDirectoryName(mo["ExecutablePath"].ToString()).Contains(assemblyDirectoryPath))
+                    if (!(Path.GetDirectoryName(mo["ExecutablePath"].ToString()) + @"\").StartsWith(assemblyDirectoryPath.TrimEnd('\\') + @"\", StringComparison.Ordinal))
                     {
                         mo.Dispose();
                         continue;
