@@ -29,7 +29,7 @@ namespace Tests
                     context.Result.Response.Close();
                 });
 
-                string response = await HttpRequest.HttpGetRequest($"http://localhost:{port}/config.json", 5000);
+                string response = await HttpRequest.HttpGetRequest($"http://localhost:{port}/config.json");
 
                 await serve;
                 Assert.Equal(body, response);

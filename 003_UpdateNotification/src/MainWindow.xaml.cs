@@ -343,7 +343,7 @@ namespace UpdateNotification
             string response = string.Empty;
             try
             {
-                response = await HttpRequest.HttpGetRequest(this.PackageInfoUrl, 5000);
+                response = await HttpRequest.HttpGetRequest(this.PackageInfoUrl);
                 if (response == null)
                 {
                     Trace(Messages.CannotCheckNewVersion);
@@ -372,7 +372,7 @@ namespace UpdateNotification
             string response = string.Empty;
             try
             {
-                response = await HttpRequest.HttpGetRequest(this.PackageInfoUrl, 5000);
+                response = await HttpRequest.HttpGetRequest(this.PackageInfoUrl);
                 if (response == null)
                 {
                     Trace(Messages.CannotCheckNewVersion);
