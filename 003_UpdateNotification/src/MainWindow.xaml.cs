@@ -330,7 +330,7 @@ namespace UpdateNotification
         {
             try
             {
-                return new VersionInfo(FileVersionInfo.GetVersionInfo(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\RacingAnalyzer.exe").ProductVersion);
+                return new VersionInfo(FileVersionInfo.GetVersionInfo(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\" + VersionImageFileName).ProductVersion);
             }
             catch (Exception)
             {
