@@ -69,9 +69,9 @@ namespace UpdateNotification
         {
             this.InitializeComponent();
 
-            bool isDetect;
-            this.CurrentMutex = new Mutex(true, OwnMutexName, out isDetect);
-            if (!isDetect)
+            bool createdNew;
+            this.CurrentMutex = new Mutex(true, OwnMutexName, out createdNew);
+            if (!createdNew)
             {
                 Environment.Exit(0);
                 return;
